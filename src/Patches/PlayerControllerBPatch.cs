@@ -27,7 +27,11 @@ internal class PlayerControllerBPatch
             {
                 __instance.localVisor.GetChild(0).GetComponent<MeshFilter>().mesh = null;
                 __instance.localVisor.GetChild(0).GetComponent<MeshRenderer>().material = null;
-                __instance.localVisor.Find("ScavengerHelmet/Plane").GetComponent<MeshRenderer>().materials[0] = null;
+                // materials hands out a copy, so the changed array is assigned back.
+                var plane = __instance.localVisor.Find("ScavengerHelmet/Plane").GetComponent<MeshRenderer>();
+                var planeMaterials = plane.materials;
+                planeMaterials[0] = null;
+                plane.materials = planeMaterials;
             }
 
             // The visor object is created once and then reused across later connections.

@@ -232,8 +232,11 @@ namespace UnityEngine
             return draw;
         }
 
+        /// Lists the values sent; textures and buffers only by name for the source.
         public override string ToString() =>
-            $"{Effect ?? "-"}: {Command} {Shader ?? "-"} pass {Pass} -> {Target}" + string.Concat(Props.Select(kv => $" {kv.Key}={Format(kv.Value)}"));
+            $"{Effect ?? "-"}: {Command} {Shader ?? "-"} pass {Pass} -> {Target}"
+            + (Props.TryGetValue("_MainTex", out var source) ? " from " + Format(source) : "")
+            + string.Concat(Props.Where(kv => !(kv.Value is Texture || kv.Value is ComputeBuffer)).Select(kv => $" {kv.Key}={Format(kv.Value)}"));
 
         static string Format(object v) => v switch
         {

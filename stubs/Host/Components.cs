@@ -48,27 +48,22 @@ namespace UnityEngine
         public int particleCount { get; set; }
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public sealed class BoxCollider : Collider
+    public sealed class BoxCollider : Component
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public static class Physics
     {
-        /// True when the segment from start to end passes through an enabled box on a masked layer.
+        /// True when the segment from start to end passes through a box on a masked layer.
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             foreach (var box in Object.FindObjectsOfType<BoxCollider>())
             {
-                if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                if ((layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 var center = box.transform.position + box.center;
                 float enter = 0f, leave = 1f;
                 for (int i = 0; i < 3 && enter <= leave; i++)

@@ -179,7 +179,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
     }
 
     public static class Screen
@@ -231,7 +230,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
             FrameLog.Clear();
             foreach (var behaviour in GameObject.all.ToArray().SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>())
                 if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy) Call(behaviour, "Update");

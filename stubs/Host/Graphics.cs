@@ -94,7 +94,7 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default, Linear }
     public enum TextureFormat { RGBA32, R8 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear }
     public enum MeshTopology { Triangles }
     public enum ComputeBufferType { Default, Structured }
 

@@ -93,8 +93,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
         internal List<VolumeParameter> parameters =>
             GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
                 .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType))
@@ -118,8 +116,6 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         public bool isGlobal = true;
-        public float priority;
-        public float weight = 1f;
         public VolumeProfile sharedProfile;
     }
 
@@ -131,7 +127,7 @@ namespace UnityEngine.Rendering
     }
 
     /// One component a type; each frame it takes its defaults, then every overridden parameter
-    /// of the enabled global volumes, lowest priority first.
+    /// of the enabled global volumes.
     public sealed class VolumeStack
     {
         readonly Dictionary<Type, (VolumeComponent current, VolumeComponent defaults)> components = new();
@@ -147,14 +143,13 @@ namespace UnityEngine.Rendering
 
         internal void Update()
         {
-            var volumes = Object.FindObjectsOfType<Volume>().Where(v => v.enabled && v.isGlobal && v.weight > 0f && v.sharedProfile)
-                .OrderBy(v => v.priority).ToList();
+            var volumes = Object.FindObjectsOfType<Volume>().Where(v => v.enabled && v.isGlobal && v.sharedProfile).ToList();
             foreach (var pair in components)
             {
                 var current = pair.Value.current.parameters;
                 var defaults = pair.Value.defaults.parameters;
                 for (int i = 0; i < current.Count; i++) current[i].SetValue(defaults[i]);
-                foreach (var c in volumes.SelectMany(v => v.sharedProfile.components).Where(c => c.active && c.GetType() == pair.Key))
+                foreach (var c in volumes.SelectMany(v => v.sharedProfile.components).Where(c => c.GetType() == pair.Key))
                 {
                     var overrides = c.parameters;
                     for (int i = 0; i < current.Count; i++)
@@ -196,7 +191,7 @@ namespace UnityEngine.Rendering.HighDefinition
         bool IsActive();
     }
 
-    public enum CustomPostProcessInjectionPoint { AfterOpaqueAndSky, BeforeTAA, BeforePostProcess, AfterPostProcess }
+    public enum CustomPostProcessInjectionPoint { BeforePostProcess, AfterPostProcess }
 
     public abstract class CustomPostProcessVolumeComponent : VolumeComponent
     {

@@ -170,13 +170,9 @@ namespace UnityEngine.Rendering
     /// A camera's colour buffer.
     public class RTHandle
     {
-        internal RTHandle(string name, HDCamera camera)
-        {
-            this.name = name;
+        internal RTHandle(string name, HDCamera camera) =>
             rt = new RenderTexture(camera.actualWidth, camera.actualHeight, 0, RenderTextureFormat.ARGBHalf) { name = name };
-        }
 
-        public string name { get; }
         public RenderTexture rt { get; }
 
         public static implicit operator RenderTexture(RTHandle handle) => handle?.rt;

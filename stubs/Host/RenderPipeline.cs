@@ -93,7 +93,10 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        internal List<VolumeParameter> parameters =>
+        List<VolumeParameter> found;
+
+        /// Gathered once: a component's parameter fields are set by its initialisers only.
+        internal List<VolumeParameter> parameters => found ??=
             GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
                 .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType))
                 .Select(f => (VolumeParameter)f.GetValue(this)).ToList();

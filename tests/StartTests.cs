@@ -66,6 +66,31 @@ public class StartTests
     }
 
     [Fact]
+    public void AShaderMissingFromTheBundleKeepsItsEffectsOff()
+    {
+        Host.Fresh();
+        var screen = ShaderLoader.DrawScreenShader;
+        try
+        {
+            ShaderLoader.DrawScreenShader = null;
+            var blood = ScriptableObject.CreateInstance<VisorBloodSplatter>();
+            var rain = ScriptableObject.CreateInstance<VisorRaindrop>();
+            var crack = ScriptableObject.CreateInstance<VisorCrack>();
+            blood.enabled.value = rain.enabled.value = crack.enabled.value = true;
+            crack.crackLevel.value = 1;
+            foreach (var effect in new CustomPostProcessVolumeComponent[] { blood, rain, crack, ScriptableObject.CreateInstance<VisorRim>() })
+            {
+                effect.Setup();
+                Assert.False(((IPostProcessComponent)effect).IsActive(), effect.GetType().Name);
+            }
+        }
+        finally
+        {
+            ShaderLoader.DrawScreenShader = screen;
+        }
+    }
+
+    [Fact]
     public void AnEditedSettingIsUsedAfterTheNextBind()
     {
         Host.Fresh();

@@ -18,6 +18,9 @@ public class WeatherTests
         StartOfRound.Instance.currentLevel.levelIncludesSnowFootprints = true;
         Host.Frames(600);
         Assert.Equal(1f, SentFloat("_HasFlakes"));
+        // The flake pass clears and writes both maps that the weather pass reads.
+        var flakes = Host.Draws("VisorWeather", Host.Main).Single(d => d.Command.StartsWith("DrawProcedural"));
+        Assert.Equal("ImmersiveVisorFork_Map0 860x520 + ImmersiveVisorFork_Map1 860x520", flakes.Target);
         Assert.Equal(0f, SentFloat("_Frost"));
         // Breath mists the glass once in each 3.2 s cycle.
         Assert.True(Enumerable.Range(0, 200).Max(_ => { Host.Frames(1); return SentFloat("_Breath"); }) > 0f);

@@ -298,6 +298,10 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
             spawnTimesDynamicBuffer.Release();
             staticParticlesBuffer.Release();
             dynamicParticlesBuffer.Release();
+            dropMap.Release();
+            trailMap.Release();
+            RainMap.Release();
+            UnityEngine.Object.Destroy(compute);
         }
         
         /// <summary>

@@ -43,6 +43,8 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
         
         public override void Setup()
         {
+            // A shader missing from the bundle leaves its field null; no material can be made from it.
+            if (ShaderLoader.DrawBloodShader == null || ShaderLoader.DrawBloodCanvasShader == null || ShaderLoader.DrawScreenShader == null) return;
             bloodMat = new Material(ShaderLoader.DrawBloodShader);
             canvasMat = new Material(ShaderLoader.DrawBloodCanvasShader);
             drawScreenMat = new Material(ShaderLoader.DrawScreenShader);
@@ -127,6 +129,7 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
             CoreUtils.Destroy(bloodMat);
             CoreUtils.Destroy(canvasMat);
             CoreUtils.Destroy(drawScreenMat);
+            CoreUtils.Destroy(decalCanvas);
         }
     }
 }

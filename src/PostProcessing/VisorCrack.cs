@@ -39,6 +39,8 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
 
         public override void Setup()
         {
+            // A shader missing from the bundle leaves its field null; no material can be made from it.
+            if (ShaderLoader.DrawVisorCrackShader == null || ShaderLoader.DrawScreenShader == null) return;
             crackMat = new Material(ShaderLoader.DrawVisorCrackShader);
             drawScreenMat = new Material(ShaderLoader.DrawScreenShader);
             

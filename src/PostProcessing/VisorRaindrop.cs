@@ -93,6 +93,11 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 
 	public override void Setup()
 	{
+		// A shader missing from the bundle leaves its field null; no material can be made from it.
+		if ((Object)ShaderLoader.DrawRaindropsShader == (Object)null || (Object)ShaderLoader.GaussianBlurImageShader == (Object)null || (Object)ShaderLoader.LevelImageShader == (Object)null || (Object)ShaderLoader.DrawScreenShader == (Object)null)
+		{
+			return;
+		}
 		drawRaindropsMat = new Material(ShaderLoader.DrawRaindropsShader);
 		blurMat = new Material(ShaderLoader.GaussianBlurImageShader);
 		levelMat = new Material(ShaderLoader.LevelImageShader);
@@ -141,7 +146,7 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 		int2 int2 = new int2(camera.camera.targetTexture.width, camera.camera.targetTexture.height);
 		if (flag)
 		{
-			value.UpdateProperties(num2, int2, renderScale.value, particleSize.value, smoothDistance.value, staticDropRate.value, dynamicDropRate.value, 1f, dryTime.value, forward, travelTime.value);
+			value.UpdateProperties(num2, int2, renderScale.value, particleSize.value, smoothDistance.value, staticDropRate.value, dynamicDropRate.value, staticDropLifetime.value, dryTime.value, forward, travelTime.value);
 		}
 		else
 		{

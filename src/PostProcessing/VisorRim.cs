@@ -36,6 +36,11 @@ public sealed class VisorRim : CustomPostProcessVolumeComponent, IPostProcessCom
 
 	public override void Setup()
 	{
+		// A shader missing from the bundle leaves its field null; no material can be made from it.
+		if ((Object)ShaderLoader.RimShader == (Object)null || (Object)ShaderLoader.DrawScreenShader == (Object)null)
+		{
+			return;
+		}
 		rimMat = new Material(ShaderLoader.RimShader);
 		drawScreenMat = new Material(ShaderLoader.DrawScreenShader);
 		allMatLoaded = (Object)rimMat != (Object)null && (Object)drawScreenMat != (Object)null;

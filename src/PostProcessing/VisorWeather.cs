@@ -204,7 +204,7 @@ public sealed class VisorWeather : CustomPostProcessVolumeComponent, IPostProces
             fp.SetFloat("_OwnWater", 0f);
             fp.SetFloat("_HeightGain", 1f);
 
-            cmd.SetRenderTarget(map0);
+            cmd.SetRenderTarget(new RenderTargetIdentifier[] { map0, map1 }, map0);
             cmd.ClearRenderTarget(clearDepth: false, clearColor: true, Color.clear);
             // Six vertices per instance form one quad of two triangles, with one instance per
             // flake.
@@ -234,8 +234,8 @@ public sealed class VisorWeather : CustomPostProcessVolumeComponent, IPostProces
         pb.SetFloat("_SnowUnder", 0.5f);
         pb.SetFloat("_FogOp", 0.92f);
 
-        // map0 is only cleared and redrawn when flakes exist, so this flag tells the shader
-        // whether to use it.
+        // The maps are only cleared and redrawn when flakes exist, so this flag tells the shader
+        // whether to use them.
         pb.SetFloat("_HasFlakes", count > 0 ? 1f : 0f);
         pb.SetFloat("_Frost", state.Frost);
         pb.SetFloat("_Fog", FogMask(state.Fog));

@@ -102,12 +102,8 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> props = new();
 
-        /// A material without a shader is never made, so it equals null.
-        public Material(Shader shader)
-        {
-            alive = shader;
-            name = alive ? shader.name : "";
-        }
+        /// Like the engine, a material can't be made without a shader.
+        public Material(Shader shader) => name = shader ? shader.name : throw new ArgumentNullException(nameof(shader));
 
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
         public void SetFloat(int nameID, float value) => props[nameID] = value;
@@ -256,9 +252,20 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.Rendering
 {
+    public readonly struct RenderTargetIdentifier
+    {
+        readonly Texture texture;
+
+        RenderTargetIdentifier(Texture texture) => this.texture = texture;
+
+        public static implicit operator RenderTargetIdentifier(Texture texture) => new(texture);
+
+        public override string ToString() => texture?.ToString();
+    }
+
     public class CommandBuffer
     {
-        RenderTexture target;
+        object target;
 
         public void Blit(Texture source, RenderTexture dest) => Blit(source, dest, null, -1);
 
@@ -266,6 +273,9 @@ namespace UnityEngine.Rendering
             FrameDraw.Log("Blit", mat, pass, dest, mat?.props).Props["_MainTex"] = source;
 
         public void SetRenderTarget(RenderTexture rt) => target = rt;
+
+        /// Several colour targets log as one, their names joined with " + ".
+        public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) => target = string.Join(" + ", colors);
 
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => FrameDraw.Log("ClearRenderTarget", null, 0, target);
 

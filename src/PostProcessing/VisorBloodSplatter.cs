@@ -56,11 +56,11 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
         {
             if (IsActive())
             {
-                var blit = (camera.camera == GameNetworkManager.Instance.localPlayerController.gameplayCamera);
+                var isGameplayCamera = camera.camera == GameNetworkManager.Instance.localPlayerController.gameplayCamera;
                 
                 // The source is passed through unchanged so cameras other than the gameplay camera
                 // still get a filled destination.
-                if (camera.camera.targetTexture == null || !blit)
+                if (camera.camera.targetTexture == null || !isGameplayCamera)
                 {
                     drawScreenMat.SetTexture(ShaderParams.MainTex, source);
                     HDUtils.DrawFullScreen(cmd, drawScreenMat, destination);

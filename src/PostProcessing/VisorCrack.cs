@@ -51,11 +51,11 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
         {
             if (IsActive())
             {
-                var blit = (camera.camera == GameNetworkManager.Instance.localPlayerController.gameplayCamera);
+                var isGameplayCamera = camera.camera == GameNetworkManager.Instance.localPlayerController.gameplayCamera;
                 
                 // The destination must still be written for other cameras and for screen-targeted
                 // rendering, so the source is copied through unchanged.
-                if (camera.camera.targetTexture == null || !blit)
+                if (camera.camera.targetTexture == null || !isGameplayCamera)
                 {
                     drawScreenMat.SetTexture(ShaderParams.MainTex, source);
                     HDUtils.DrawFullScreen(cmd, drawScreenMat, destination);

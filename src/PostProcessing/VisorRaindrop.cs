@@ -83,7 +83,7 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 			}
 			if (Application.isPlaying)
 			{
-				return (Object)GameNetworkManager.Instance.localPlayerController != (Object)null;
+				return GameNetworkManager.Instance.localPlayerController != null;
 			}
 		}
 		return false;
@@ -94,7 +94,7 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 	public override void Setup()
 	{
 		// A shader missing from the bundle leaves its field null; no material can be made from it.
-		if ((Object)ShaderLoader.DrawRaindropsShader == (Object)null || (Object)ShaderLoader.GaussianBlurImageShader == (Object)null || (Object)ShaderLoader.LevelImageShader == (Object)null || (Object)ShaderLoader.DrawScreenShader == (Object)null)
+		if (ShaderLoader.DrawRaindropsShader == null || ShaderLoader.GaussianBlurImageShader == null || ShaderLoader.LevelImageShader == null || ShaderLoader.DrawScreenShader == null)
 		{
 			return;
 		}
@@ -102,7 +102,7 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 		blurMat = new Material(ShaderLoader.GaussianBlurImageShader);
 		levelMat = new Material(ShaderLoader.LevelImageShader);
 		drawScreenMat = new Material(ShaderLoader.DrawScreenShader);
-		allMatLoaded = (Object)drawRaindropsMat != (Object)null && (Object)blurMat != (Object)null && (Object)levelMat != (Object)null && (Object)drawScreenMat != (Object)null;
+		allMatLoaded = drawRaindropsMat != null && blurMat != null && levelMat != null && drawScreenMat != null;
 	}
 
 	public override void Render(CommandBuffer cmd, HDRP.HDCamera camera, RTHandle source, RTHandle destination)
@@ -111,10 +111,10 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 		{
 			return;
 		}
-		bool flag = (Object)camera.camera == (Object)GameNetworkManager.Instance.localPlayerController.gameplayCamera;
+		bool isGameplayCamera = camera.camera == GameNetworkManager.Instance.localPlayerController.gameplayCamera;
 		// Cameras with no target texture, or secondary cameras when only the main one is allowed,
 		// get a straight copy. Destination must still receive the image.
-		if ((Object)camera.camera.targetTexture == (Object)null || (VisorConfig.RaindropOnlyMainCam && !flag))
+		if (camera.camera.targetTexture == null || (VisorConfig.RaindropOnlyMainCam && !isGameplayCamera))
 		{
 			drawScreenMat.SetTexture(ShaderParams.MainTex, source);
 			HDUtils.DrawFullScreen(cmd, drawScreenMat, destination);
@@ -124,72 +124,72 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 		{
 			solvers = new Dictionary<Camera, RaindropSolver>();
 		}
-		if (!solvers.TryGetValue(camera.camera, out var value))
+		if (!solvers.TryGetValue(camera.camera, out var solver))
 		{
 			RenderTexture targetTexture = camera.camera.targetTexture;
-			int num = renderScale.value;
+			int scale = renderScale.value;
 			// Secondary cameras are created at a fixed scale of 25 for cost. Solver size is taken
 			// once, from the target texture at creation.
-			if ((Object)camera.camera != (Object)GameNetworkManager.Instance.localPlayerController.gameplayCamera)
+			if (camera.camera != GameNetworkManager.Instance.localPlayerController.gameplayCamera)
 			{
-				num = 25;
+				scale = 25;
 			}
-			value = new RaindropSolver(targetTexture.width, targetTexture.height, num);
-			solvers.Add(camera.camera, value);
+			solver = new RaindropSolver(targetTexture.width, targetTexture.height, scale);
+			solvers.Add(camera.camera, solver);
 			Visor.Instance.AddCamera(camera.camera);
-			Plugin.Log.LogInfo((object)$"New RaindropSolver instance created : {camera.camera.name} - {targetTexture.width} / {targetTexture.height}");
+			Plugin.Log.LogInfo($"New RaindropSolver instance created : {camera.camera.name} - {targetTexture.width} / {targetTexture.height}");
 		}
 		// Both lookups index VisorRainStates by this camera, so the camera must be registered
 		// above before reaching here.
-		float num2 = (this.enabled.value ? (Visor.Instance.VisorRainStates[camera.camera].Intensity * VisorConfig.RaindropIntensity) : 0f);
+		float rainIntensity = (enabled.value ? (Visor.Instance.VisorRainStates[camera.camera].Intensity * VisorConfig.RaindropIntensity) : 0f);
 		Vector3 forward = Visor.Instance.VisorRainStates[camera.camera].Forward;
-		int2 int2 = new int2(camera.camera.targetTexture.width, camera.camera.targetTexture.height);
-		if (flag)
+		int2 renderSize = new int2(camera.camera.targetTexture.width, camera.camera.targetTexture.height);
+		if (isGameplayCamera)
 		{
-			value.UpdateProperties(num2, int2, renderScale.value, particleSize.value, smoothDistance.value, staticDropRate.value, dynamicDropRate.value, staticDropLifetime.value, dryTime.value, forward, travelTime.value);
+			solver.UpdateProperties(rainIntensity, renderSize, renderScale.value, particleSize.value, smoothDistance.value, staticDropRate.value, dynamicDropRate.value, staticDropLifetime.value, dryTime.value, forward, travelTime.value);
 		}
 		else
 		{
 			// Secondary cameras use fixed, cheaper settings: scale 16, 32 static drops, a travel
 			// time of 1, and the configured drop lifetime.
-			value.UpdateProperties(num2, int2, 16, 0.02f, 0.04f, 32, dynamicDropRate.value, staticDropLifetime.value, dryTime.value, forward, 1f);
+			solver.UpdateProperties(rainIntensity, renderSize, 16, 0.02f, 0.04f, 32, dynamicDropRate.value, staticDropLifetime.value, dryTime.value, forward, 1f);
 		}
-		value.CalcRainMap();
-		int scaledWidth = value.CurrentRenderInfo.ScaledWidth;
-		int scaledHeight = value.CurrentRenderInfo.ScaledHeight;
-		RenderTexture temporary = RenderTexture.GetTemporary(scaledWidth, scaledHeight, 0, RenderTextureFormat.R16);
-		RenderTexture temporary2 = RenderTexture.GetTemporary(scaledWidth, scaledHeight, 0, RenderTextureFormat.R16, RenderTextureReadWrite.Linear);
+		solver.CalcRainMap();
+		int scaledWidth = solver.CurrentRenderInfo.ScaledWidth;
+		int scaledHeight = solver.CurrentRenderInfo.ScaledHeight;
+		RenderTexture rainHeights = RenderTexture.GetTemporary(scaledWidth, scaledHeight, 0, RenderTextureFormat.R16);
+		RenderTexture rainTex = RenderTexture.GetTemporary(scaledWidth, scaledHeight, 0, RenderTextureFormat.R16, RenderTextureReadWrite.Linear);
 		// The order matters. First the rain map, then water heights on the main camera only, then
 		// blur, and finally the level remap into the linear target.
-		cmd.Blit(value.RainMap, temporary);
-		if (flag)
+		cmd.Blit(solver.RainMap, rainHeights);
+		if (isGameplayCamera)
 		{
-			ForkWater.DrawHeights(cmd, temporary);
+			ForkWater.DrawHeights(cmd, rainHeights);
 		}
-		VisorPostProcessingHelper.Blur(cmd, temporary, blurMat);
+		VisorPostProcessingHelper.Blur(cmd, rainHeights, blurMat);
 		levelMat.SetFloat(ShaderParams.InBlack, inBlack.value);
 		levelMat.SetFloat(ShaderParams.InWhite, inWhite.value);
 		levelMat.SetFloat(ShaderParams.OutWhite, outWhite.value);
 		levelMat.SetFloat(ShaderParams.OutBlack, outBlack.value);
-		cmd.Blit(temporary, temporary2, levelMat);
+		cmd.Blit(rainHeights, rainTex, levelMat);
 		if (VisorConfig.BloodShow)
 		{
 			// Until blood is shown, GetRaindropMask returns null.
-			VisorPostProcessingHelper.BlitRaindropMask(cmd, temporary2);
+			VisorPostProcessingHelper.BlitRaindropMask(cmd, rainTex);
 		}
 		drawRaindropsMat.SetTexture(ShaderParams.MainTex, source);
-		drawRaindropsMat.SetTexture(ShaderParams.RainTex, temporary2);
+		drawRaindropsMat.SetTexture(ShaderParams.RainTex, rainTex);
 		drawRaindropsMat.SetTexture(ShaderParams.CullMask, VisorPostProcessingHelper.GetVisorRimMask());
 		// Carries width and height in pixels, not their reciprocals.
-		drawRaindropsMat.SetVector(ShaderParams.RainTexTexelSize, new Vector4(temporary2.width, temporary2.height, 0f, 0f));
+		drawRaindropsMat.SetVector(ShaderParams.RainTexTexelSize, new Vector4(rainTex.width, rainTex.height, 0f, 0f));
 		drawRaindropsMat.SetFloat(ShaderParams.Distortion, distortion.value);
 		drawRaindropsMat.SetFloat(ShaderParams.PixelSize, pixelated.value);
 		drawRaindropsMat.SetInt(ShaderParams.Mode, (int)viewMode.value);
 		drawRaindropsMat.SetInt(ShaderParams.Specular, specular.value ? 1 : 0);
 		drawRaindropsMat.SetInt(ShaderParams.Shadow, shadow.value ? 1 : 0);
 		HDUtils.DrawFullScreen(cmd, drawRaindropsMat, destination);
-		RenderTexture.ReleaseTemporary(temporary);
-		RenderTexture.ReleaseTemporary(temporary2);
+		RenderTexture.ReleaseTemporary(rainHeights);
+		RenderTexture.ReleaseTemporary(rainTex);
 	}
 
 	/// <summary>
@@ -197,9 +197,9 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 	/// </summary>
 	public void Clear(Camera camera)
 	{
-		if (solvers != null && solvers.TryGetValue(camera, out var value))
+		if (solvers != null && solvers.TryGetValue(camera, out var solver))
 		{
-			value.ClearRenderTextures();
+			solver.ClearRenderTextures();
 		}
 	}
 
@@ -207,9 +207,9 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 	{
 		if (solvers != null)
 		{
-			foreach (RaindropSolver value in solvers.Values)
+			foreach (RaindropSolver solver in solvers.Values)
 			{
-				value.Release();
+				solver.Release();
 			}
 			solvers.Clear();
 		}

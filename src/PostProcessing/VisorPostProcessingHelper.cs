@@ -24,38 +24,35 @@ public static class VisorPostProcessingHelper
 
 	/// <summary>
 	/// Three-pass ping-pong blur that writes its result back into target. blurMat needs passes 0, 1
-	/// and 2. After each swap, renderTexture holds the newest output, so that is the one copied
-	/// back.
+	/// and 2. After each swap, source holds the newest output, so that is the one copied back.
 	/// </summary>
 	public static void Blur(CommandBuffer cmd, RenderTexture target, Material blurMat)
 	{
-		RenderTexture renderTexture = RenderTexture.GetTemporary(target.width, target.height, target.depth, target.format);
-		RenderTexture renderTexture2 = RenderTexture.GetTemporary(target.width, target.height, target.depth, target.format);
-		cmd.Blit(target, renderTexture);
+		RenderTexture source = RenderTexture.GetTemporary(target.width, target.height, target.depth, target.format);
+		RenderTexture destination = RenderTexture.GetTemporary(target.width, target.height, target.depth, target.format);
+		cmd.Blit(target, source);
 		for (int i = 0; i < 3; i++)
 		{
-			renderTexture2.DiscardContents();
-			renderTexture.filterMode = FilterMode.Bilinear;
-			cmd.Blit(renderTexture, renderTexture2, blurMat, i);
-			RenderTexture renderTexture3 = renderTexture2;
-			renderTexture2 = renderTexture;
-			renderTexture = renderTexture3;
+			destination.DiscardContents();
+			source.filterMode = FilterMode.Bilinear;
+			cmd.Blit(source, destination, blurMat, i);
+			(source, destination) = (destination, source);
 		}
-		cmd.Blit(renderTexture, target);
-		RenderTexture.ReleaseTemporary(renderTexture);
-		RenderTexture.ReleaseTemporary(renderTexture2);
+		cmd.Blit(source, target);
+		RenderTexture.ReleaseTemporary(source);
+		RenderTexture.ReleaseTemporary(destination);
 	}
 
-	public static void RequestSplat(Vector3 bloodSource, float forcedRandomness = 0.1f)
+	public static void RequestSplat(Vector3 bloodSource, float forcedRandomness = Randomness)
 	{
-		float num = Vector3.Distance(PlayerCamera.transform.position, bloodSource);
-		float num2 = Vector3.Dot(PlayerCamera.transform.forward, (bloodSource - PlayerCamera.transform.position).normalized);
+		float distance = Vector3.Distance(PlayerCamera.transform.position, bloodSource);
+		float dot = Vector3.Dot(PlayerCamera.transform.forward, (bloodSource - PlayerCamera.transform.position).normalized);
 		// Accepts sources within 3 units whose direction is no more than about 101.5 degrees from
 		// forward (acos -0.2). For example, a hit 2 units straight to the side gives a dot of 0
 		// and is accepted.
-		bool flag = num <= 3f && num2 >= -0.2f;
-		Plugin.Log.LogInfo((object)$"Blood splat requested - {flag} - Source : {bloodSource} - Distance : {num} - Dot : {num2}");
-		if (flag)
+		bool inReach = distance <= MaxSplatDistance && dot >= -0.2f;
+		Plugin.Log.LogInfo($"Blood splat requested - {inReach} - Source : {bloodSource} - Distance : {distance} - Dot : {dot}");
+		if (inReach)
 		{
 			splatQueued = true;
 			// Viewport space runs 0..1 across the screen, and z is dropped. A jitter of 0.1 moves
@@ -74,7 +71,7 @@ public static class VisorPostProcessingHelper
 		var result = (isQueued: splatQueued, lastPosition: lastSplatPosition);
 		if (result.isQueued)
 		{
-			Plugin.Log.LogInfo((object)$"Blood splat checked true: {lastSplatPosition}");
+			Plugin.Log.LogInfo($"Blood splat checked true: {lastSplatPosition}");
 		}
 		splatQueued = false;
 		lastSplatPosition = Vector2.zero;
@@ -109,7 +106,7 @@ public static class VisorPostProcessingHelper
 
 	public static void BlitRaindropMask(CommandBuffer cmd, RenderTexture texture)
 	{
-		if ((Object)raindropMask == (Object)null)
+		if (raindropMask == null)
 		{
 			// Sized from the first texture only. Later textures of another size are blitted into
 			// this same allocation.
@@ -125,7 +122,7 @@ public static class VisorPostProcessingHelper
 
 	public static RenderTexture GetVisorRimMask()
 	{
-		if ((Object)visorRimMask == (Object)null)
+		if (visorRimMask == null)
 		{
 			// Half screen size, fixed at first use. A screen resize does not recreate it.
 			visorRimMask = new RenderTexture(Screen.width / 2, Screen.height / 2, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_UNorm, UnityEngine.Experimental.Rendering.GraphicsFormat.None);

@@ -27,7 +27,7 @@ public sealed class VisorRim : CustomPostProcessVolumeComponent, IPostProcessCom
 		// Zero opacity counts as inactive, so no pass runs at all, not even the copy.
 		if (allMatLoaded && visible.value && opacity.value > 0f)
 		{
-			return (Object)GameNetworkManager.Instance.localPlayerController != (Object)null;
+			return GameNetworkManager.Instance.localPlayerController != null;
 		}
 		return false;
 	}
@@ -37,13 +37,13 @@ public sealed class VisorRim : CustomPostProcessVolumeComponent, IPostProcessCom
 	public override void Setup()
 	{
 		// A shader missing from the bundle leaves its field null; no material can be made from it.
-		if ((Object)ShaderLoader.RimShader == (Object)null || (Object)ShaderLoader.DrawScreenShader == (Object)null)
+		if (ShaderLoader.RimShader == null || ShaderLoader.DrawScreenShader == null)
 		{
 			return;
 		}
 		rimMat = new Material(ShaderLoader.RimShader);
 		drawScreenMat = new Material(ShaderLoader.DrawScreenShader);
-		allMatLoaded = (Object)rimMat != (Object)null && (Object)drawScreenMat != (Object)null;
+		allMatLoaded = rimMat != null && drawScreenMat != null;
 	}
 
 	public override void Render(CommandBuffer cmd, HDRP.HDCamera camera, RTHandle source, RTHandle destination)
@@ -51,7 +51,7 @@ public sealed class VisorRim : CustomPostProcessVolumeComponent, IPostProcessCom
 		if (IsActive())
 		{
 			// Every other camera gets an unchanged copy so that destination is still filled.
-			if ((Object)camera.camera.targetTexture == (Object)null || (Object)camera.camera != (Object)GameNetworkManager.Instance.localPlayerController.gameplayCamera)
+			if (camera.camera.targetTexture == null || camera.camera != GameNetworkManager.Instance.localPlayerController.gameplayCamera)
 			{
 				drawScreenMat.SetTexture(ShaderParams.MainTex, source);
 				HDUtils.DrawFullScreen(cmd, drawScreenMat, destination);

@@ -67,7 +67,7 @@ namespace Pelriza.ImmersiveVisor.PostProcessing
         /// With 384 static particles, the spawn times run from 0 to 383/384, so one full unit of
         /// timer covers every slot once.
         /// </summary>
-        private const float StaticTimerTimeStep = 1f / 384f; // keep this scale the "same" (0.0026041667f whenever staticDropRate is 1)
+        private const float StaticTimerTimeStep = 1f / StaticParticleCount; // keep this scale the "same" (0.0026041667f whenever staticDropRate is 1)
         private const float DynamicTimerTimeStep = 0.125f;
 
         private RenderTexture dropMap;

@@ -55,7 +55,7 @@ public sealed class VisorWeather : CustomPostProcessVolumeComponent, IPostProces
         flakeMat = new Material(ForkAssets.FlakesShader);
         weatherMat = new Material(ForkAssets.WeatherShader);
         // Holds up to 256 flakes of 64 bytes each, so GpuCount must not exceed 256.
-        flakeBuffer = new ComputeBuffer(256, 64, ComputeBufferType.Structured);
+        flakeBuffer = new ComputeBuffer(VisorWeatherState.MaxFlakes, 64, ComputeBufferType.Structured);
         for (int i = 0; i < blocks.Length; i++) blocks[i] = new MaterialPropertyBlock();
     }
 

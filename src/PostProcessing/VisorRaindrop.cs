@@ -130,7 +130,7 @@ public sealed class VisorRaindrop : CustomPostProcessVolumeComponent, IPostProce
 			int scale = renderScale.value;
 			// Secondary cameras are created at a fixed scale of 25 for cost. Solver size is taken
 			// once, from the target texture at creation.
-			if (camera.camera != GameNetworkManager.Instance.localPlayerController.gameplayCamera)
+			if (!isGameplayCamera)
 			{
 				scale = 25;
 			}
